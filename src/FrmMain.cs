@@ -5,7 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using HIDLibrary;
+using HidLibrary;
 
 
 
@@ -175,7 +175,7 @@ namespace GPS
 			this.lab_title.Text = text;
 			// A bk.jpg beside the executable replaces the designer image. Image.FromFile keeps
 			// that file locked while the image is in use.
-			var picfile_path = Application.StartupPath + @"\bk.jpg";
+			var picfile_path = Path.Combine(Application.StartupPath, "bk.jpg");
 			if (File.Exists(picfile_path))
 			{
 				pictureBox1.Image = Image.FromFile(picfile_path);

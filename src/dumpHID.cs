@@ -187,12 +187,12 @@ namespace GPS
         public static string read_ui_config(ref string title)
         {
             string _result;
-            if (System.IO.File.Exists(System.Windows.Forms.Application.StartupPath + "\\wrbb.txt"))
+            if (System.IO.File.Exists(System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "wrbb.txt")))
             {
                 try
                 {
 
-                    System.IO.StreamReader mreader = new System.IO.StreamReader(System.Windows.Forms.Application.StartupPath + "\\wrbb.txt", Encoding.Default);
+                    System.IO.StreamReader mreader = new System.IO.StreamReader(System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "wrbb.txt"), Encoding.Default);
                     title = mreader.ReadLine();
                     string _readData = mreader.ReadToEnd();
                     mreader.Close();
