@@ -25,7 +25,9 @@ namespace GPS
 		private GPS_FILE_TYPE GPS_EXT_NAME;
 
 		private Button btn_exit;
+		private Button btn_read_user;
 		private Button btn_update;
+		private Button btn_write_user;
 		private ComboBox cmb_filepath;
 		private IContainer components;
 		private Label lab_filepath;
@@ -100,6 +102,16 @@ namespace GPS
             // Runs on its own thread so the sleeps and polling loops in the update steps don't
             // block the message loop.
             new Thread(down_all_files).Start();
+		}
+
+		private void btn_read_user_Click(object sender, EventArgs e)
+		{
+			read_user_data();
+		}
+
+		private void btn_write_user_Click(object sender, EventArgs e)
+		{
+			update_user_data();
 		}
 
 		private void cmb_filepath_SelectedIndexChanged(object sender, EventArgs e)
@@ -253,6 +265,8 @@ namespace GPS
 			this.lab_ver = new Label();
 			this.cmb_filepath = new ComboBox();
 			this.lab_filepath = new Label();
+			this.btn_read_user = new Button();
+			this.btn_write_user = new Button();
 			((ISupportInitialize)this.pictureBox1).BeginInit();
 			base.SuspendLayout();
 			this.PSTATUS.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
@@ -345,6 +359,26 @@ namespace GPS
 			this.lab_filepath.Name = "lab_filepath";
 			this.lab_filepath.Size = new Size(303, 131);
 			this.lab_filepath.TabIndex = 60;
+			this.btn_read_user.BackColor = Color.Teal;
+			this.btn_read_user.Font = new Font("宋体", 10.5f, FontStyle.Regular, GraphicsUnit.Point, 134);
+			this.btn_read_user.ForeColor = Color.Black;
+			this.btn_read_user.Location = new Point(12, 323);
+			this.btn_read_user.Name = "btn_read_user";
+			this.btn_read_user.Size = new Size(88, 30);
+			this.btn_read_user.TabIndex = 61;
+			this.btn_read_user.Text = "Read user";
+			this.btn_read_user.UseVisualStyleBackColor = true;
+			this.btn_read_user.Click += this.btn_read_user_Click;
+			this.btn_write_user.BackColor = Color.Teal;
+			this.btn_write_user.Font = new Font("宋体", 10.5f, FontStyle.Regular, GraphicsUnit.Point, 134);
+			this.btn_write_user.ForeColor = Color.Black;
+			this.btn_write_user.Location = new Point(108, 323);
+			this.btn_write_user.Name = "btn_write_user";
+			this.btn_write_user.Size = new Size(88, 30);
+			this.btn_write_user.TabIndex = 62;
+			this.btn_write_user.Text = "Write user";
+			this.btn_write_user.UseVisualStyleBackColor = true;
+			this.btn_write_user.Click += this.btn_write_user_Click;
 			base.AutoScaleDimensions = new SizeF(6.0f, 12.0f);
 			this.BackColor = SystemColors.ButtonFace;
 			base.ClientSize = new Size(583, 386);
@@ -360,6 +394,8 @@ namespace GPS
 			base.Controls.Add(this.PSTATUS);
 			base.Controls.Add(this.btn_exit);
 			base.Controls.Add(this.TXT_MSG);
+			base.Controls.Add(this.btn_read_user);
+			base.Controls.Add(this.btn_write_user);
 			base.Icon = (Icon)componentResourceManager.GetObject("$this.Icon");
 			base.MaximizeBox = false;
 			base.MinimizeBox = false;
