@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -61,7 +62,9 @@ namespace GPS.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Form = WaitFor(() => Application.OpenForms.OfType<FrmMain>().FirstOrDefault(f => f.Visible));
-            Ui(() => { });
+            // The window has loaded once a call reaches its thread from the message loop, not from
+            // within Show (before its handle exists, a call runs on the caller's thread).
+            WaitFor(() => Ui(() => Thread.CurrentThread == thread && !new StackTrace().ToString().Contains("SetVisibleCore")));
             return this;
         }
 
