@@ -147,7 +147,7 @@ namespace GPS
                 {
                     return -2;
                 }
-                current_index = Math.Min(sent + 56, data.Length) * 100 / data.Length;
+                current_index = (int)(Math.Min(sent + 56, data.Length) * 100L / data.Length);
             }
             return check_stored();
         }
@@ -181,7 +181,7 @@ namespace GPS
                 var reply = HIDControler.INPUT_DATA.ToArray();
                 length = HIDControler.BYTE_TO_INT(ref reply, 12);
                 received.AddRange(reply.Skip(16).Take(Math.Min(48, length - received.Count)));
-                current_index = length == 0 ? 100 : received.Count * 100 / length;
+                current_index = length == 0 ? 100 : (int)(received.Count * 100L / length);
             } while (received.Count < length);
             var file = received.ToArray();
             HIDControler.CHECK_SUM_DATA = HIDControler.check_sum_number(file, 0, file.Length);

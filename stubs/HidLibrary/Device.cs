@@ -85,7 +85,7 @@ namespace HidLibrary
                 {
                     file = Files[cmd];
                     received.AddRange(report.Skip(8));
-                    var length = BitConverter.ToInt32(received.ToArray(), 0);
+                    var length = BitConverter.ToInt32(received.GetRange(0, 4).ToArray(), 0);
                     if (received.Count >= 4 + length)
                     {
                         File.WriteAllBytes(Path.Combine(Folder, file), received.Skip(4).Take(length).ToArray());
