@@ -26,12 +26,12 @@ namespace GPS
         /// </summary>
         public void UpdateAPdata(string path, int cmd = HIDControler.CMD_UPDATE_APROM)
         {
-            Start(() => send_file(path, cmd));
+            start_transfer(() => send_file(path, cmd));
         }
 
         public void ReadUserData(string path)
         {
-            Start(() => read_file(path));
+            start_transfer(() => read_file(path));
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace GPS
             device?.Close();
         }
 
-        private void Start(Func<int> transfer)
+        private void start_transfer(Func<int> transfer)
         {
             flag = 0;
             current_index = 0;
