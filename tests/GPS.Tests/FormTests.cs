@@ -80,6 +80,7 @@ namespace GPS.Tests
             {
                 app.Click("btn_exit");
                 app.Answer("No");
+                app.WaitForMessageLoop();
                 Assert.True(app.Ui(() => app.Form.Visible));
                 app.Click("btn_exit");
                 app.Answer("Yes");

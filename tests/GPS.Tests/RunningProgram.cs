@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -62,10 +63,17 @@ namespace GPS.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Form = WaitFor(() => Application.OpenForms.OfType<FrmMain>().FirstOrDefault(f => f.Visible));
-            // The window has loaded once a call reaches its thread from the message loop, not from
-            // within Show (before its handle exists, a call runs on the caller's thread).
-            WaitFor(() => Ui(() => Thread.CurrentThread == thread && !new StackTrace().ToString().Contains("SetVisibleCore")));
+            WaitForMessageLoop();
             return this;
+        }
+
+        /// <summary>
+        /// Waits until a call reaches the window's thread from its message loop, not from within
+        /// Show or a modal dialog (before its handle exists, a call runs on the caller's thread).
+        /// </summary>
+        public void WaitForMessageLoop()
+        {
+            WaitFor(() => Ui(() => Thread.CurrentThread == thread && !Regex.IsMatch(new StackTrace().ToString(), "SetVisibleCore|ShowDialog")));
         }
 
         public T Control<T>(string name)
