@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using HidLibrary;
@@ -47,6 +48,12 @@ namespace GPS
 			// down_all_files runs on a worker thread and writes controls directly. This stops
 			// WinForms from throwing on those cross-thread accesses.
 			CheckForIllegalCrossThreadCalls = false;
+			// Under Mono such a write swaps a control's back buffer while the UI thread paints from
+			// it, so the labels that down_all_files writes paint without one.
+			foreach (var label in new[] { TXT_MSG, lab_filepath })
+			{
+				typeof(Control).GetMethod("SetStyle", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(label, new object[] { ControlStyles.OptimizedDoubleBuffer | ControlStyles.DoubleBuffer, false });
+			}
 		}
 		/// <summary>
 		/// Returns 0 if the first AP_VID/AP_PID device opens and reports connected, otherwise 1. It
