@@ -562,7 +562,9 @@ namespace GPS
 			TimeSpan timeSpan;
 
 			this.da.SWITCH_MCU_UPDATE();
-			this.PSTATUS.Style = ProgressBarStyle.Marquee;
+			// Style is set on the UI thread: under Mono the marquee timer otherwise ticks on this
+			// thread, in the Application.DoEvents below, while the UI thread paints the bar.
+			this.Invoke((MethodInvoker)(() => this.PSTATUS.Style = ProgressBarStyle.Marquee));
 			// Maximum is 20 s in milliseconds. The Math.Min below keeps Value within range when
 			// the last pass overshoots.
 			PSTATUS.Maximum = 20000;
@@ -589,7 +591,7 @@ namespace GPS
 					this.TXT_MSG.Text = "switch mode fault！";
 					return;
 			}
-			this.PSTATUS.Style = ProgressBarStyle.Blocks;
+			this.Invoke((MethodInvoker)(() => this.PSTATUS.Style = ProgressBarStyle.Blocks));
 			this.TXT_MSG.Text = "begin to update";
 			this.da.UpdateAPdata(BTN_PATH);
 			var failed = false;
@@ -618,7 +620,7 @@ namespace GPS
 			}
 			// The second switch call is made whether or not the transfer failed.
 			da.SWITCH_MCU_UPDATE();
-			this.PSTATUS.Style = ProgressBarStyle.Marquee;
+			this.Invoke((MethodInvoker)(() => this.PSTATUS.Style = ProgressBarStyle.Marquee));
 			this.PSTATUS.Maximum = 15000;
 			this.TXT_MSG.Text = "switching...";
 			now = DateTime.Now;
