@@ -24,6 +24,10 @@ namespace GPS
 		private string MCU_EXE_FILE = "";
 		private string MCU_VOICE_FILE = "";
 		private GPS_FILE_TYPE GPS_EXT_NAME;
+		// Set while down_all_files runs, so that WndProc leaves the Update button disabled.
+		private volatile bool updating;
+		// Set by a step of down_all_files that fails, so that it reports no success.
+		private bool update_failed;
 
 		private Button btn_exit;
 		private Button btn_read_user;
@@ -77,6 +81,7 @@ namespace GPS
 			Thread.Sleep(300);
 			if (!hidDevice.IsConnected)
 			{
+				hidDevice.Close();
 				return 1;
 			}
 			hidDevice.Close();
@@ -145,6 +150,7 @@ namespace GPS
 			// lab_filepath is reused for stage text, so the chosen folder is saved here and
 			// restored below.
 			var mcuexefile = this.lab_filepath.Text;
+			this.updating = true;
 			this.btn_update.Enabled = false;
 			try
 			{
@@ -172,7 +178,7 @@ namespace GPS
 				{
 					this.TXT_MSG.Text = "can't find file!";
 				}
-				else
+				else if (!this.update_failed)
 				{
 					this.TXT_MSG.Text = "success!";
 				}
@@ -182,6 +188,7 @@ namespace GPS
 			{
 				TXT_MSG.Text = exception.Message.ToString();
 			}
+			updating = false;
 			btn_update.Enabled = true;
             Close();
 		}
@@ -251,6 +258,7 @@ namespace GPS
 		private void init_file_name()
 		{
 			this.da.flag = 0;
+			this.update_failed = false;
 			this.FULL_MCU_VOICE_FILE = "";
 			this.FULL_MCU_EXE_FILE = "";
 			this.FULL_MCU_DB_FILE = "";
@@ -436,6 +444,7 @@ namespace GPS
 			Thread.Sleep(300);
 			if (!hidDevice.IsConnected)
 			{
+				hidDevice.Close();
 				return 1;
 			}
 			hidDevice.Close();
@@ -545,6 +554,7 @@ namespace GPS
 				{
 					this.TXT_MSG.Text = "fault,flag=" + this.da.flag;
 					this.da.flag = 0;
+					this.update_failed = true;
 					return;
 				}
 				this.TXT_MSG.Text = this.da.current_index + "%";
@@ -589,6 +599,7 @@ namespace GPS
 			if (!connected)
 			{
 					this.TXT_MSG.Text = "switch mode fault！";
+					this.update_failed = true;
 					return;
 			}
 			this.Invoke((MethodInvoker)(() => this.PSTATUS.Style = ProgressBarStyle.Blocks));
@@ -605,6 +616,7 @@ namespace GPS
 					Thread.Sleep(3000);
 					this.da.flag = 0;
 					failed = true;
+					this.update_failed = true;
 					break;
 				}
 				this.TXT_MSG.Text = this.da.current_index + "%";
@@ -633,6 +645,7 @@ namespace GPS
 				Application.DoEvents();
 			}
 			now = DateTime.Now;
+			connected = false;
 			while (now.AddSeconds(15.0) > DateTime.Now)
 			{
 				Thread.Sleep(1);
@@ -640,16 +653,26 @@ namespace GPS
 				this.TXT_MSG.Text = "time:" + timeSpan.TotalSeconds;
 				if (mcu_conn_state() == 0)
 				{
+					connected = true;
 					break;
 				}
 				// WndProc sets this text on the UI thread when the AP device reappears, which also
 				// ends the wait.
 				if (this.TXT_STATUS.Text == "device connected")
 				{
+					connected = true;
 					break;
 				}
 			}
-			this.TXT_MSG.Text = "success！";
+			if (!connected)
+			{
+				this.TXT_MSG.Text = "switch mode fault！";
+				this.update_failed = true;
+			}
+			else if (!failed)
+			{
+				this.TXT_MSG.Text = "success！";
+			}
 		}
 
 		private void update_user_data()
@@ -699,6 +722,7 @@ namespace GPS
 				{
 					this.TXT_MSG.Text = "fault,flag=" + this.da.flag;
 					this.da.flag = 0;
+					this.update_failed = true;
 					return;
 				}
 				this.TXT_MSG.Text = this.da.current_index + "%";
@@ -726,12 +750,12 @@ namespace GPS
 				else if (ap_conn_state() == 0)
 				{
 					TXT_STATUS.Text = "device connected";
-					btn_update.Enabled = true;
+					btn_update.Enabled = !updating;
 				}
 				else
 				{
 					TXT_STATUS.Text = "mcu status";
-					btn_update.Enabled = true;
+					btn_update.Enabled = !updating;
 				}
 			}
 			base.WndProc(ref m);

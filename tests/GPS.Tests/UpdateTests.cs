@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -38,10 +39,14 @@ namespace GPS.Tests
                 app.Lay("gps-test-v4/fw.BIN", RunningProgram.Bytes(300));
                 app.Start();
                 var status = app.Texts("TXT_STATUS");
+                var button = app.Control<Button>("btn_update");
+                var enabled = new List<bool>();
+                app.Ui(() => button.EnabledChanged += (s, e) => enabled.Add(button.Enabled));
                 var clock = Stopwatch.StartNew();
                 app.Click("btn_update");
                 Assert.True(RunningProgram.WaitFor(() => app.Ended, 60));
                 Assert.Equal(new[] { "device disconnected", "mcu status", "device disconnected", "device connected" }, status);
+                Assert.Equal(new[] { false, true }, enabled);
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(15), clock.Elapsed.ToString());
             }
         }
@@ -63,7 +68,27 @@ namespace GPS.Tests
                 app.Click("btn_update");
                 Assert.True(RunningProgram.WaitFor(() => app.Ended));
                 Assert.Contains("fault,flag=-1", messages);
+                Assert.DoesNotContain("success!", messages);
                 Assert.Empty(Directory.GetFiles(app.DeviceFolder));
+            }
+            using (var app = new RunningProgram())
+            {
+                app.Lay("gps-test-v6/fw.BIN", RunningProgram.Bytes(100));
+                app.Start();
+                var messages = app.Texts("TXT_MSG");
+                var label = app.Control<Label>("TXT_MSG");
+                // Unplugged while the firmware goes out, plugged in again once the fault shows.
+                app.Ui(() => label.TextChanged += (s, e) =>
+                {
+                    if (label.Text == "begin to update" || label.Text == "fault,flag=-1")
+                    {
+                        Environment.SetEnvironmentVariable("HID_DEVICE_DIR", label.Text == "begin to update" ? null : app.DeviceFolder);
+                    }
+                });
+                app.Click("btn_update");
+                Assert.True(RunningProgram.WaitFor(() => app.Ended, 60));
+                Assert.Contains("fault,flag=-1", messages);
+                Assert.DoesNotContain(messages, m => m.StartsWith("success"));
             }
         }
 
