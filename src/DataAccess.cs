@@ -73,7 +73,12 @@ namespace GPS
             }
             device = devices[0];
             device.Open();
-            return device.IsConnected;
+            if (device.IsConnected)
+            {
+                return true;
+            }
+            device.Close();
+            return false;
         }
 
         /// <summary>
