@@ -546,7 +546,7 @@ namespace GPS
 		{
 			// Polls every 500 ms. A flag of 100 means done and a negative flag is an error code.
 			// The flag is reset to 0 so the next transfer starts clean.
-			this.da.UpdateAPdata(DATA_PATH, 928);
+			this.da.UpdateAPdata(DATA_PATH, HIDControler.CMD_DOWN_DATA);
 			do
 			{
 				Thread.Sleep(500);
@@ -685,7 +685,7 @@ namespace GPS
 			user_data.ShowDialog();
 			if (user_data.FileName != "")
 			{
-				this.da.UpdateAPdata(user_data.FileName, 944);
+				this.da.UpdateAPdata(user_data.FileName, HIDControler.CMD_DOWN_HANDLE);
 				var failed = false;
 				do
 				{
@@ -714,7 +714,7 @@ namespace GPS
 
 		private void update_voice(string WAVE_PATH)
 		{
-			da.UpdateAPdata(WAVE_PATH, 672);
+			da.UpdateAPdata(WAVE_PATH, HIDControler.CMD_DOWN_WAVE_DATA);
 			do
 			{
 				Thread.Sleep(500);
