@@ -67,16 +67,16 @@ namespace GPS
 		{
 			HIDControler.PACKNO = 0;
 			HIDControler.MCU_MODE = 1;
-			var array = HidDevices.Enumerate(HIDControler.AP_VID, HIDControler.AP_PID);
-			if (array == null)
+			var devices = HidDevices.Enumerate(HIDControler.AP_VID, HIDControler.AP_PID);
+			if (devices == null)
 			{
 				return 1;
 			}
-			if (array.Length < 1)
+			if (devices.Length < 1)
 			{
 				return 1;
 			}
-			var hidDevice = array[0];
+			var hidDevice = devices[0];
 			hidDevice.Open();
 			Thread.Sleep(300);
 			if (!hidDevice.IsConnected)
@@ -100,7 +100,7 @@ namespace GPS
 			{
 				// The match is exact, including the trailing space. This form's own title carries
 				// a version suffix, so it does not match.
-				if (!(process.MainWindowTitle == "update tool of fore-warning device "))
+				if (process.MainWindowTitle != "update tool of fore-warning device ")
 				{
 					continue;
 				}
@@ -149,7 +149,7 @@ namespace GPS
 			this.scan_files();
 			// lab_filepath is reused for stage text, so the chosen folder is saved here and
 			// restored below.
-			var mcuexefile = this.lab_filepath.Text;
+			var selected_folder = this.lab_filepath.Text;
 			this.updating = true;
 			this.btn_update.Enabled = false;
 			try
@@ -172,7 +172,7 @@ namespace GPS
 					this.lab_filepath.Refresh();
 					update_voice(this.FULL_MCU_VOICE_FILE);
 				}
-				this.lab_filepath.Text = mcuexefile;
+				this.lab_filepath.Text = selected_folder;
 				this.lab_filepath.Refresh();
 				if (this.FULL_MCU_DB_FILE == "" && this.FULL_MCU_EXE_FILE == "" && this.FULL_MCU_VOICE_FILE == "")
 				{
@@ -186,7 +186,7 @@ namespace GPS
 			}
 			catch (Exception exception)
 			{
-				TXT_MSG.Text = exception.Message.ToString();
+				TXT_MSG.Text = exception.Message;
 			}
 			updating = false;
 			btn_update.Enabled = true;
@@ -195,10 +195,10 @@ namespace GPS
 
 		private void FrmMain_Load(object sender, EventArgs e)
 		{
-			var text = "";
+			var title = "";
             this.GPS_EXT_NAME = gps_data.READ_CONFIG_INFO();
-			HIDControler.read_ui_config(ref text);
-			this.lab_title.Text = text;
+			HIDControler.read_ui_config(ref title);
+			this.lab_title.Text = title;
 			// A bk.jpg beside the executable replaces the designer image. Image.FromFile keeps
 			// that file locked while the image is in use.
 			var picfile_path = Path.Combine(Application.StartupPath, "bk.jpg");
@@ -208,10 +208,10 @@ namespace GPS
 			}
 			cmb_filepath.Items.Clear();
 			cmb_filepath.DropDownStyle = ComboBoxStyle.DropDownList;
-			var img_index = 0;
+			var has_update_file = 0;
 			foreach (var directory in Directory.GetDirectories(Application.StartupPath))
 			{
-				img_index = 0;
+				has_update_file = 0;
 				foreach (var file in Directory.GetFiles(directory))
 				{
                     // A path matches if it contains "." plus an extension anywhere, which is
@@ -221,12 +221,12 @@ namespace GPS
                         file.ToUpper().IndexOf("." + this.GPS_EXT_NAME.MCU_EXT_NAME) >= 0 ||
                         file.ToUpper().IndexOf("." + this.GPS_EXT_NAME.VOE_EXT_NAME) >= 0)
 					{
-						img_index = 1;
+						has_update_file = 1;
 						break;
 					}
                     
 				}
-				if (img_index == 1)
+				if (has_update_file == 1)
 				{
 					this.cmb_filepath.Items.Add(directory);
 				}
@@ -428,18 +428,18 @@ namespace GPS
 			HIDControler.PACKNO = 0;
 			HIDControler.MCU_MODE = 1;
 			// Same check against VID/PID. Only the null-enumeration case writes a message.
-			var array = HidDevices.Enumerate(HIDControler.VID, HIDControler.PID);
-			if (array == null)
+			var devices = HidDevices.Enumerate(HIDControler.VID, HIDControler.PID);
+			if (devices == null)
 			{
 				TXT_MSG.Text = "Connection fault, VID:" + HIDControler.VID.ToString("X") + " PID:" +
 				               HIDControler.PID.ToString();
 				return 1;
 			}
-			if (array.Length < 1)
+			if (devices.Length < 1)
 			{
 				return 1;
 			}
-			var hidDevice = array[0];
+			var hidDevice = devices[0];
 			hidDevice.Open();
 			Thread.Sleep(300);
 			if (!hidDevice.IsConnected)
@@ -453,11 +453,10 @@ namespace GPS
 
 		private void read_user_data()
 		{
-			var user_data1 = new SaveFileDialog
+			var user_data = new SaveFileDialog
 			{
 				Filter = "user data(*.usr)|*.usr"
 			};
-			var user_data = user_data1;
 			user_data.ShowDialog();
 			if (user_data.FileName != "")
 			{
@@ -492,20 +491,16 @@ namespace GPS
 
 		private void scan_files()
 		{
-			var full_mcu_exe_path = "";
+			var folder = "";
 			if (this.cmb_filepath.Items.Count > 0)
 			{
-				full_mcu_exe_path = this.cmb_filepath.Text;
+				folder = this.cmb_filepath.Text;
 			}
-			else
-			{
-				full_mcu_exe_path = "";
-			}
-			if (!Directory.Exists(full_mcu_exe_path))
+			if (!Directory.Exists(folder))
 			{
 				return;
 			}
-			foreach (var file in Directory.GetFiles(full_mcu_exe_path))
+			foreach (var file in Directory.GetFiles(folder))
 			{
 				// 扫描MCU升级文件
 				var file_info = new FileInfo(file);
@@ -518,25 +513,25 @@ namespace GPS
 					break;
 				}
 			}
-			foreach (var file2 in Directory.GetFiles(full_mcu_exe_path))
+			foreach (var file in Directory.GetFiles(folder))
 			{
 				// 扫描MDB升级文件
-				var fileInfo2 = new FileInfo(file2);
-				if (fileInfo2.Extension.ToUpper() == "." + this.GPS_EXT_NAME.MDB_EXT_NAME &&
-				    fileInfo2.Name.ToUpper() != (this.MCU_DB_FILE + "." + this.GPS_EXT_NAME.MDB_EXT_NAME).ToUpper())
+				var file_info = new FileInfo(file);
+				if (file_info.Extension.ToUpper() == "." + this.GPS_EXT_NAME.MDB_EXT_NAME &&
+				    file_info.Name.ToUpper() != (this.MCU_DB_FILE + "." + this.GPS_EXT_NAME.MDB_EXT_NAME).ToUpper())
 				{
-					this.FULL_MCU_DB_FILE = fileInfo2.FullName;
+					this.FULL_MCU_DB_FILE = file_info.FullName;
 					break;
 				}
 			}
-			foreach (var file3 in Directory.GetFiles(full_mcu_exe_path))
+			foreach (var file in Directory.GetFiles(folder))
 			{
 				// VOE升级文件
-				var fileInfo3 = new FileInfo(file3);
-				if (fileInfo3.Extension.ToUpper() == "." + this.GPS_EXT_NAME.VOE_EXT_NAME &&
-				    fileInfo3.Name.ToUpper() != (this.MCU_VOICE_FILE + "." + this.GPS_EXT_NAME.VOE_EXT_NAME).ToUpper())
+				var file_info = new FileInfo(file);
+				if (file_info.Extension.ToUpper() == "." + this.GPS_EXT_NAME.VOE_EXT_NAME &&
+				    file_info.Name.ToUpper() != (this.MCU_VOICE_FILE + "." + this.GPS_EXT_NAME.VOE_EXT_NAME).ToUpper())
 				{
-					this.FULL_MCU_VOICE_FILE = fileInfo3.FullName;
+					this.FULL_MCU_VOICE_FILE = file_info.FullName;
 					break;
 				}
 			}
@@ -567,10 +562,8 @@ namespace GPS
 			da.flag = 0;
 		}
 
-		private void update_mcu(string BTN_PATH)
+		private void update_mcu(string MCU_PATH)
 		{
-			TimeSpan timeSpan;
-
 			this.da.SWITCH_MCU_UPDATE();
 			// Style is set on the UI thread: under Mono the marquee timer otherwise ticks on this
 			// thread, in the Application.DoEvents below, while the UI thread paints the bar.
@@ -580,16 +573,16 @@ namespace GPS
 			PSTATUS.Maximum = 20000;
 			TXT_MSG.Text = "swiching mode，waitting";
 			var now = DateTime.Now;
-			var num = 0;
+			var elapsed_ms = 0;
 			var connected = false;
 			// The device must re-enumerate under VID/PID within 20 s. Each pass takes at least 310
 			// ms, because mcu_conn_state sleeps 300 ms.
 			while (now.AddSeconds(20.0) > DateTime.Now)
 			{
 				Thread.Sleep(10);
-				num = (int) (DateTime.Now - now).TotalMilliseconds;
-				PSTATUS.Value = Math.Min(num, PSTATUS.Maximum);
-				TXT_MSG.Text = "time:" + num + "ms";
+				elapsed_ms = (int) (DateTime.Now - now).TotalMilliseconds;
+				PSTATUS.Value = Math.Min(elapsed_ms, PSTATUS.Maximum);
+				TXT_MSG.Text = "time:" + elapsed_ms + "ms";
 				if (this.mcu_conn_state() == 0)
 				{
 					connected = true;
@@ -604,7 +597,7 @@ namespace GPS
 			}
 			this.Invoke((MethodInvoker)(() => this.PSTATUS.Style = ProgressBarStyle.Blocks));
 			this.TXT_MSG.Text = "begin to update";
-			this.da.UpdateAPdata(BTN_PATH);
+			this.da.UpdateAPdata(MCU_PATH);
 			var failed = false;
 			do
 			{
@@ -640,8 +633,7 @@ namespace GPS
 			while (now.AddSeconds(3.0) > DateTime.Now)
 			{
 				Thread.Sleep(1);
-				timeSpan = DateTime.Now - now;
-				this.TXT_MSG.Text = "preparation time" + timeSpan.TotalSeconds;
+				this.TXT_MSG.Text = "preparation time" + (DateTime.Now - now).TotalSeconds;
 				Application.DoEvents();
 			}
 			now = DateTime.Now;
@@ -649,8 +641,7 @@ namespace GPS
 			while (now.AddSeconds(15.0) > DateTime.Now)
 			{
 				Thread.Sleep(1);
-				timeSpan = DateTime.Now - now;
-				this.TXT_MSG.Text = "time:" + timeSpan.TotalSeconds;
+				this.TXT_MSG.Text = "time:" + (DateTime.Now - now).TotalSeconds;
 				if (mcu_conn_state() == 0)
 				{
 					connected = true;
@@ -677,11 +668,10 @@ namespace GPS
 
 		private void update_user_data()
 		{
-			var user_data1 = new OpenFileDialog
+			var user_data = new OpenFileDialog
 			{
 				Filter = "user data(*.usr)|*.usr"
 			};
-			var user_data = user_data1;
 			user_data.ShowDialog();
 			if (user_data.FileName != "")
 			{
