@@ -102,12 +102,12 @@ namespace GPS
         /// </summary>
         public static int BYTE_TO_INT(ref byte[] bdata, int start_index)
         {
-            int int32 = 0;
+            int value = 0;
             if ((start_index + 3) < bdata.Length)
             {
-                int32 = (bdata[start_index + 3] << 24) + (bdata[start_index + 2] << 16) + (bdata[start_index + 1] << 8) + (int)bdata[start_index];
+                value = (bdata[start_index + 3] << 24) + (bdata[start_index + 2] << 16) + (bdata[start_index + 1] << 8) + bdata[start_index];
             }
-            return int32;
+            return value;
 
 
         }
@@ -126,7 +126,7 @@ namespace GPS
 
             int _sum = 0;
 
-            int _num = 0;
+            int _end = 0;
 
             if (sindex > bdata.Length - 1)
             {
@@ -136,18 +136,18 @@ namespace GPS
             else if (len > bdata.Length)
             {
 
-                _num = bdata.Length;
+                _end = bdata.Length;
 
             }
 
             else
             {
 
-                _num = len;
+                _end = len;
 
             }
 
-            for (int index = sindex; index < _num; index++)
+            for (int index = sindex; index < _end; index++)
             {
 
                 // The mask applies to the running sum, not just the byte, because addition binds
@@ -194,17 +194,15 @@ namespace GPS
 
                     System.IO.StreamReader mreader = new System.IO.StreamReader(System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "wrbb.txt"), Encoding.Default);
                     title = mreader.ReadLine();
-                    string _readData = mreader.ReadToEnd();
+                    _result = mreader.ReadToEnd();
                     mreader.Close();
-
-                    _result = _readData;
 
                 }
                 catch (Exception ex)
                 {
 
 
-                    _result = ex.Message.ToString();
+                    _result = ex.Message;
                 }
 
 
